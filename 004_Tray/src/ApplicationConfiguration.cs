@@ -7,6 +7,5 @@ internal static class ApplicationConfiguration
         Application.EnableVisualStyles();
         // These settings must be applied before the first window or control is created.
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
     }
 }

@@ -353,9 +353,9 @@ internal sealed class TrayApplicationContext : ApplicationContext
             // Days since the window's weekday, kept non-negative by adding 7. For example, now is
             // Monday (1) and the window is Sunday (0), which gives 1.
             int daysBack = ((int)now.DayOfWeek - (int)window.Day + 7) % 7;
-            DateTime start = now.Date.AddDays(-daysBack).Add(window.Start.ToTimeSpan());
+            DateTime start = now.Date.AddDays(-daysBack).Add(window.Start);
             DateTimeOffset startOffset = new(start, now.Offset);
-            DateTimeOffset endOffset = new(now.Date.AddDays(-daysBack).Add(window.End.ToTimeSpan()), now.Offset);
+            DateTimeOffset endOffset = new(now.Date.AddDays(-daysBack).Add(window.End), now.Offset);
             // A window with Start at or after End runs past midnight, for example 22:00 to 06:00,
             // so its end moves to the next day. Equal times give a 24-hour window.
             if (window.Start >= window.End)
