@@ -40,7 +40,7 @@ internal static class ChromeFamilyPolicy
         foreach (var sid in localUserSids.Where(value => !string.IsNullOrWhiteSpace(value)).Distinct(StringComparer.OrdinalIgnoreCase))
         {
             // A SID with no assignment gets null, which restores that user's browser policies.
-            WithUserHive(sid, root => Apply(root, license, bySid.GetValueOrDefault(sid)));
+            WithUserHive(sid, root => Apply(root, license, bySid.TryGetValue(sid, out var profile) ? profile : null));
         }
     }
 
@@ -70,7 +70,7 @@ internal static class ChromeFamilyPolicy
                 var raw = policies?.GetValue("ExtensionSettings");
                 // The policy may be REG_SZ or REG_MULTI_SZ. Multi-string lines are joined with
                 // '\n' before parsing, and an absent value parses as an empty object.
-                var text = raw switch { string value => value, string[] values => string.Join('\n', values), null => "{}", _ => throw new InvalidOperationException("Unsupported Firefox ExtensionSettings policy format.") };
+                var text = raw switch { string value => value, string[] values => string.Join("\n", values), null => "{}", _ => throw new InvalidOperationException("Unsupported Firefox ExtensionSettings policy format.") };
                 var settings = JsonNode.Parse(text) as JsonObject ?? throw new InvalidOperationException("Firefox ExtensionSettings must be a JSON object.");
                 if (assigned)
                 {
@@ -242,7 +242,7 @@ internal static class ChromeFamilyPolicy
         key.SetValue("serverUrl", license.ServerUrl.TrimEnd('/'), RegistryValueKind.String);
         key.SetValue("licenseToken", license.LicenseToken, RegistryValueKind.String);
         key.SetValue("familyProfileId", profile.ProfileId, RegistryValueKind.String);
-        key.SetValue("deviceName", $"Browser on {Environment.MachineName} ({profile.DisplayName})", RegistryValueKind.String);
+        key.SetValue("deviceName", $"Browser on {Environment.MachineName} ({profile.ProfileName})", RegistryValueKind.String);
     }
 
     /// <summary>
@@ -277,8 +277,8 @@ internal static class ChromeFamilyPolicy
     private static bool RunRegistry(string verb, params string[] arguments)
     {
         using var process = new Process { StartInfo = new ProcessStartInfo("reg.exe") { UseShellExecute = false, CreateNoWindow = true } };
-        process.StartInfo.ArgumentList.Add(verb);
-        foreach (var argument in arguments) process.StartInfo.ArgumentList.Add(argument);
+        process.StartInfo.Arguments = verb;
+        foreach (var argument in arguments) process.StartInfo.Arguments += " \"" + argument + "\"";
         process.Start();
         // A reg.exe still running after 10 seconds counts as a failure.
         process.WaitForExit(10000);

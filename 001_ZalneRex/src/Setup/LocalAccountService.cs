@@ -29,7 +29,7 @@ internal sealed partial class LocalAccountService
         // Windows language.
         var adminGroup = GetBuiltinGroupName("S-1-5-32-544");
         var accounts = new List<LocalAccount>();
-        var resume = nint.Zero;
+        var resume = IntPtr.Zero;
         uint status;
 
         do
@@ -66,7 +66,7 @@ internal sealed partial class LocalAccountService
             }
             finally
             {
-                if (buffer != nint.Zero)
+                if (buffer != IntPtr.Zero)
                 {
                     _ = NetApiBufferFree(buffer);
                 }
@@ -202,7 +202,7 @@ internal sealed partial class LocalAccountService
         }
         finally
         {
-            if (buffer != nint.Zero)
+            if (buffer != IntPtr.Zero)
             {
                 _ = NetApiBufferFree(buffer);
             }
