@@ -142,10 +142,10 @@ internal sealed class InstalledAppDiscovery
                 CreateNoWindow = true
             }
         };
-        process.StartInfo.ArgumentList.Add(verb);
+        process.StartInfo.Arguments = verb;
         foreach (var argument in arguments)
         {
-            process.StartInfo.ArgumentList.Add(argument);
+            process.StartInfo.Arguments += " \"" + argument + "\"";
         }
         process.Start();
         // Waits at most ten seconds; a reg.exe still running after that counts as failure and the

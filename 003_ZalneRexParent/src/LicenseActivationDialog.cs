@@ -20,7 +20,7 @@ internal sealed class LicenseActivationDialog : Form
     /// </summary>
     public LicenseActivationDialog(bool forcePair = false)
     {
-        _code = new TextBox { CharacterCasing = CharacterCasing.Upper, MaxLength = 8, Width = 180, PlaceholderText = "8-character code" };
+        _code = new TextBox { CharacterCasing = CharacterCasing.Upper, MaxLength = 8, Width = 180 };
         _device = new TextBox { Text = Environment.MachineName, Width = 300, MaxLength = 100 };
         _status = new Label { AutoSize = true, MaximumSize = new Size(430, 0), ForeColor = Color.FromArgb(150, 35, 35) };
         _activate = new Button { Text = "Connect this PC", AutoSize = true };
@@ -145,7 +145,7 @@ internal sealed class LicenseActivationDialog : Form
         // Keeps only ASCII letters and digits, uppercased, so pasted codes with spaces or dashes
         // still fit. The cleaned value is written back to the box. Since MaxLength is 8, a paste
         // containing separators may already be cut short.
-        var code = new string(_code.Text.Where(char.IsAsciiLetterOrDigit).Select(char.ToUpperInvariant).ToArray());
+        var code = new string(_code.Text.Where(c => c is >= 'A' and <= 'Z' or >= 'a' and <= 'z' or >= '0' and <= '9').Select(char.ToUpperInvariant).ToArray());
         _code.Text = code;
         var device = _device.Text.Trim();
         if (code.Length != 8)

@@ -30,7 +30,7 @@ internal sealed class WeeklyScheduleEditor : UserControl
         _layout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         _layout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         Controls.Add(_layout);
-        foreach (var day in Enum.GetValues<DayOfWeek>())
+        foreach (var day in (DayOfWeek[])Enum.GetValues(typeof(DayOfWeek)))
         {
             // Default week before any policy loads: Monday to Friday enabled.
             AddBlock(day, new DailyScheduleWindow
@@ -56,7 +56,7 @@ internal sealed class WeeklyScheduleEditor : UserControl
             // day listed in Days, so older flat schedules still load.
             var windows = schedule.DailyWindows.Count > 0
                 ? schedule.DailyWindows
-                : Enum.GetValues<DayOfWeek>().Select(day => new DailyScheduleWindow
+                : ((DayOfWeek[])Enum.GetValues(typeof(DayOfWeek))).Select(day => new DailyScheduleWindow
                 {
                     Day = day,
                     Enabled = schedule.Days.Contains(day),
@@ -64,7 +64,7 @@ internal sealed class WeeklyScheduleEditor : UserControl
                     End = schedule.End
                 }).ToArray();
 
-            foreach (var day in Enum.GetValues<DayOfWeek>())
+            foreach (var day in (DayOfWeek[])Enum.GetValues(typeof(DayOfWeek)))
             {
                 var dayWindows = windows.Where(window => window.Day == day).ToArray();
                 // Every day keeps at least one row, disabled with default times, so it can be
@@ -99,8 +99,8 @@ internal sealed class WeeklyScheduleEditor : UserControl
             {
                 Day = pair.Key,
                 Enabled = block.Enabled.Checked,
-                Start = TimeOnly.FromDateTime(block.Start.Value),
-                End = TimeOnly.FromDateTime(block.End.Value)
+                Start = block.Start.Value.TimeOfDay,
+                End = block.End.Value.TimeOfDay
             }))
             .ToArray()
     };
@@ -116,8 +116,8 @@ internal sealed class WeeklyScheduleEditor : UserControl
             AutoSize = true,
             Margin = new Padding(0, 3, 8, 3)
         };
-        var start = new FriendlyTimePicker { Value = DateTime.Today.Add(window.Start.ToTimeSpan()) };
-        var end = new FriendlyTimePicker { Value = DateTime.Today.Add(window.End.ToTimeSpan()) };
+        var start = new FriendlyTimePicker { Value = DateTime.Today.Add(window.Start) };
+        var end = new FriendlyTimePicker { Value = DateTime.Today.Add(window.End) };
 
         // Blocks are appended as new bottom rows, so an added block appears below the rest of the
         // table rather than next to its own day.

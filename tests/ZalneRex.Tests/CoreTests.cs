@@ -48,19 +48,10 @@ public class ScheduleTests
 
 public class DeviceLicenseStoreTests
 {
-    private static int FreePort()
-    {
-        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
     [Fact]
     public async Task StandInRefusalGivesFalseAndItsMessageAndAnUnreachableServerThrows()
     {
-        int port = FreePort();
+        int port = TestEnvironment.FreePort();
         var license = new DeviceLicense { ServerUrl = $"http://127.0.0.1:{port}", LicenseToken = "token" };
         await Assert.ThrowsAnyAsync<HttpRequestException>(() => DeviceLicenseStore.ValidateAsync(license));
 
