@@ -2,7 +2,8 @@
 // non-Windows builds: Mono cannot map a local account name to a SID, and WindowsIdentity.User
 // throws there. Accounts are read from HKEY_LOCAL_MACHINE\SAM\Accounts\<name> (value Sid) in
 // Mono's emulated registry, where the netapi32 stand-in keeps them; the built-in groups
-// Administrators and Users have their well-known SIDs, and are the only SIDs mapped back to names. Only the members the code calls.
+// Administrators and Users have their well-known SIDs, the only SIDs mapped back to names.
+// Only the members the code calls.
 using Microsoft.Win32;
 
 namespace System.Security.Principal;
@@ -19,11 +20,6 @@ internal abstract class IdentityReference
 
     public IdentityReference Translate(Type targetType)
     {
-        if (targetType == GetType())
-        {
-            return this;
-        }
-
         if (this is SecurityIdentifier && BuiltinGroups.TryGetValue(Value, out string? group))
         {
             return new NTAccount("BUILTIN", group);
