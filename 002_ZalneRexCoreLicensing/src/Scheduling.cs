@@ -31,7 +31,7 @@ public sealed class ScheduleEvaluator
 
 public static class FocusReminder
 {
-    public static readonly TimeSpan Lead = TimeSpan.FromMinutes(5);
+    private static readonly TimeSpan Lead = TimeSpan.FromMinutes(5);
 
     /// <summary>
     /// The nearest window start later than now and at most Lead away, or null.
