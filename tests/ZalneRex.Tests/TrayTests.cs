@@ -60,7 +60,7 @@ public class TrayTests
     [Fact]
     public void BlockNotificationsForThisUserAppearUnderRecentBlockedApps() => TestEnvironment.OnUiThread(() =>
     {
-            File.WriteAllText(NotificationPath, "");
+            File.WriteAllText(NotificationPath, "{malformed\n");
             var tray = new TrayApplicationContext();
             try
             {

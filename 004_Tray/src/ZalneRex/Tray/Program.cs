@@ -99,7 +99,17 @@ internal sealed class TrayApplicationContext : ApplicationContext
             // lines already shown are filtered by id.
             foreach (string line in File.ReadLines(_notificationPath))
             {
-                TrayNotification? notification = JsonSerializer.Deserialize<TrayNotification>(line);
+                TrayNotification? notification;
+                try
+                {
+                    notification = JsonSerializer.Deserialize<TrayNotification>(line);
+                }
+                catch (JsonException)
+                {
+                    // Ignore malformed input and continue watching for valid notifications.
+                    continue;
+                }
+
                 // Notifications written before this tray instance started are never shown, so a
                 // restart does not replay old blocks.
                 if (notification is null || notification.CreatedAt < _startedAt)
@@ -171,10 +181,6 @@ internal sealed class TrayApplicationContext : ApplicationContext
         catch (IOException)
         {
             // The service writes one complete JSON line. Retry on the next poll if it is mid-write.
-        }
-        catch (JsonException)
-        {
-            // Ignore malformed input and continue watching for valid notifications.
         }
     }
 
