@@ -148,9 +148,12 @@ internal sealed class InstalledAppDiscovery
             process.StartInfo.Arguments += " \"" + argument + "\"";
         }
         process.Start();
-        // Waits at most ten seconds; a reg.exe still running after that counts as failure and the
-        // process is not killed.
-        process.WaitForExit(10_000);
+        // Waits at most ten seconds; a reg.exe still running after that is killed and counts as
+        // failure.
+        if (!process.WaitForExit(10_000))
+        {
+            process.Kill();
+        }
         return process.HasExited && process.ExitCode == 0;
     }
 

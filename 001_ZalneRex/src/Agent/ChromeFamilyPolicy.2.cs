@@ -237,8 +237,11 @@ internal static class ChromeFamilyPolicy
         }
 
         process.Start();
-        // A process still running after 10 seconds counts as a failure and is left running.
-        process.WaitForExit(10_000);
+        // A process still running after 10 seconds is stopped and counts as a failure.
+        if (!process.WaitForExit(10_000))
+        {
+            process.Kill();
+        }
         return process.HasExited && process.ExitCode == 0;
     }
 }

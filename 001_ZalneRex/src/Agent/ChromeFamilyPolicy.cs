@@ -280,8 +280,8 @@ internal static class ChromeFamilyPolicy
         process.StartInfo.Arguments = verb;
         foreach (var argument in arguments) process.StartInfo.Arguments += " \"" + argument + "\"";
         process.Start();
-        // A reg.exe still running after 10 seconds counts as a failure.
-        process.WaitForExit(10000);
+        // A reg.exe still running after 10 seconds is stopped and counts as a failure.
+        if (!process.WaitForExit(10000)) process.Kill();
         return process.HasExited && process.ExitCode == 0;
     }
 }
