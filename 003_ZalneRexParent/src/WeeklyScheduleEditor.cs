@@ -49,6 +49,8 @@ internal sealed class WeeklyScheduleEditor : UserControl
         _layout.SuspendLayout();
         try
         {
+            // The old rows are disposed, not only removed, so their window handles are released.
+            foreach (var control in _layout.Controls.Cast<Control>().ToArray()) control.Dispose();
             _layout.Controls.Clear();
             _layout.RowCount = 0;
             _blocks.Clear();
